@@ -174,13 +174,13 @@ namespace Logging
                 }
             }
             else
-                writeLog(pVenueID, pMessage.ToString(), pException, pLogType);
+                writeLog(pVenueID, pMessage?.ToString(), pException, pLogType);
         }
         
         /// <summary>
-        /// Writes one block per entry: a timestamp and version line, the message, then up to five
-        /// levels of exception and inner-exception text, followed by a blank line. Any failure here
-        /// is silently swallowed.
+        /// Writes one block per entry: a timestamp and version line, the message, then the exception
+        /// text and that of up to five levels of inner exceptions, followed by a blank line. Any
+        /// failure here is silently swallowed.
         /// </summary>
         private static void writeLog(int pVenueID, string pMessage, Exception pException, LordaliaLogType pLogType)
         {
@@ -189,9 +189,7 @@ namespace Logging
                 //No need to log empty messages
                 if (String.IsNullOrEmpty(pMessage) && pException == null)
                     return;
-                // A whitespace-only message is skipped even when an exception is present. This
-                // differs from the check in CreateLog.
-                if (!String.IsNullOrEmpty(pMessage) && pMessage.Trim() == "")
+                if (pException == null && !String.IsNullOrEmpty(pMessage) && pMessage.Trim() == "")
                     return;
 
                 //Prefix to make these entries easier to find in the log file

@@ -114,13 +114,13 @@ namespace Logging.Tests
 
             CustomLogger.CreateLog(7, LordaliaLogType.GuestAPIUrlError, "online entry", new Exception("online failure"), true);
 
-            string line = waitForStandInLine("online entry");
+            string line = waitForLine(mStandInLines, "online entry");
             Assert.Contains("venue=7 type=GuestAPIUrlError category=Exception message=Entry Assembly - (" + Assembly.GetEntryAssembly().GetName().Name + ") online entry exception=System.Exception: online failure", line);
 
             Environment.SetEnvironmentVariable("IsHosted", "true");
             CustomLogger.CreateLog(8, LordaliaLogType.Error, "hosted entry");
 
-            Assert.Contains("venue=8 type=Error category=Unknown", waitForStandInLine("hosted entry"));
+            Assert.Contains("venue=8 type=Error category=Unknown", waitForLine(mStandInLines, "hosted entry"));
         }
 
         [Fact]
@@ -133,7 +133,7 @@ namespace Logging.Tests
             Thread.Sleep(1000);
             startStandIn(port);
 
-            Assert.Contains("venue=9", waitForStandInLine("retried entry"));
+            Assert.Contains("venue=9", waitForLine(mStandInLines, "retried entry"));
         }
 
         [Fact]
@@ -146,11 +146,7 @@ namespace Logging.Tests
             {
                 CustomLogger.CreateLog(10, LordaliaLogType.Error, "undeliverable entry", null, true);
 
-                string message;
-                do
-                    Assert.True(listener.Messages.TryTake(out message, 15000), "no Trace error within 15 s");
-                while (!message.Contains("undeliverable entry"));
-                Assert.Contains("dropping log entry after 5 failed delivery attempts to LogsAPI. VenueId=10", message);
+                Assert.Contains("dropping log entry after 5 failed delivery attempts to LogsAPI. VenueId=10", waitForLine(listener.Messages, "undeliverable entry"));
             }
             finally
             {
@@ -194,11 +190,11 @@ namespace Logging.Tests
             mStandIn.BeginOutputReadLine();
         }
 
-        private string waitForStandInLine(string pText)
+        private static string waitForLine(BlockingCollection<string> pLines, string pText)
         {
             string line;
             do
-                Assert.True(mStandInLines.TryTake(out line, 15000), "the stand-in printed no entry with \"" + pText + "\" within 15 s");
+                Assert.True(pLines.TryTake(out line, 15000), "no line with \"" + pText + "\" within 15 s");
             while (!line.Contains(pText));
             return line;
         }

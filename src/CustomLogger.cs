@@ -109,9 +109,8 @@ namespace Logging
 
         public static void CreateLog(int pVenueID, LordaliaLogType pLogType, object pMessage, Exception pException = null, bool pIsOnline = false, LordaliaLogCategory pLogCategory = LordaliaLogCategory.Unknown)
         {
-            // Empty or whitespace-only messages with no exception are skipped. pMessage must not
-            // be null here, because ToString is called on it.
-            if (pException == null && String.IsNullOrEmpty(pMessage.ToString().Trim()))
+            // Null, empty or whitespace-only messages with no exception are skipped.
+            if (pException == null && String.IsNullOrEmpty(pMessage?.ToString().Trim()))
                 return;
 
             if (Methods.IsHosted() || pIsOnline) // pIsOnline a temporary fix to appease those upstream who don't want to update their servers

@@ -79,12 +79,14 @@ namespace Logging.Tests
             Assert.Equal("Guest API URL -- guest url", File.ReadAllLines(file)[1]);
         }
 
-        [Fact]
-        public void BlankMessageWithoutExceptionWritesNothing()
+        [Theory]
+        [InlineData("   ")]
+        [InlineData(null)]
+        public void BlankMessageWithoutExceptionWritesNothing(string pMessage)
         {
             string file = logFile(LordaliaLogType.Error);
 
-            CustomLogger.CreateLog(5, LordaliaLogType.Error, "   ");
+            CustomLogger.CreateLog(5, LordaliaLogType.Error, pMessage);
 
             Assert.False(File.Exists(file));
         }

@@ -223,7 +223,7 @@ namespace Logging
                 else
                     FileName = FileName + '-' + DateTime.Now.ToString("MM") + DateTime.Now.ToString("yyyy") + ".log";
 
-                String mMessage1 = DateTime.Now.ToString();
+                String header = DateTime.Now.ToString();
                 try
                 {
                     //Get Assembly Name and version
@@ -238,7 +238,7 @@ namespace Logging
                             {
                                 Version assemblyVersion = assemblyInformation.Version;
                                 if (assemblyVersion != null)
-                                    mMessage1 += " - " + assemblyVersion.ToString();
+                                    header += " - " + assemblyVersion.ToString();
                             }
                         }
                     }
@@ -253,7 +253,7 @@ namespace Logging
                     using (StreamWriter writer = new StreamWriter(fs))
                     {
                         //Add Date to output message
-                        writer.WriteLine(mMessage1);
+                        writer.WriteLine(header);
                         //If we have a message with occured exception log the message
                         //else just log the exception
                         if (pException == null)

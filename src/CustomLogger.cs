@@ -63,7 +63,7 @@ namespace Logging
                 {
                     // Any exception, including a timeout after mLogsApiTimeoutMs, counts as a
                     // failed delivery attempt.
-                    new Wrapper.CommunicationWrapper(Infrastructure.Common.Enums.APIs.LogsAPI).Post<bool>("/logs/Create", queued.Log, mLogsApiTimeoutMs);
+                    new Wrapper.CommunicationWrapper(APIs.LogsAPI).Post<bool>("/logs/Create", queued.Log, mLogsApiTimeoutMs);
                 }
                 catch
                 {
@@ -132,7 +132,7 @@ namespace Logging
                 {
                     Message = message,
                     Date = DateTime.Now,
-                    Exception = pException?.ToString() ?? null,
+                    Exception = pException?.ToString(),
                     VenueId = pVenueID,
                     LogType = pLogType,
                     LogCategory = pException != null ? LordaliaLogCategory.Exception : pLogCategory
@@ -149,10 +149,9 @@ namespace Logging
                 if (!mLogQueue.TryAdd(queued))
                 {
                     // Drop-oldest policy: discard the head of the queue to make room for the newest entry.
-                    QueuedLog discarded;
-                    // The head is removed to make room. Another caller or a worker may fill that
-                    // space first, which is why the second TryAdd can still fail.
-                    mLogQueue.TryTake(out discarded);
+                    // Another caller or a worker may fill that space first, which is why the second
+                    // TryAdd can still fail.
+                    mLogQueue.TryTake(out _);
 
                     if (!mLogQueue.TryAdd(queued))
                     {
